@@ -160,7 +160,7 @@ public class zjobvalidator
                 }
             }
 
-            Uri fileURI = new Uri(fileName);
+            Uri fileURI = new Uri(System.IO.Path.GetFullPath(fileName));
             System.Windows.Xps.Packaging.XpsDocument xpsd = new System.Windows.Xps.Packaging.XpsDocument(package, System.IO.Packaging.CompressionOption.NotCompressed, fileName);
 
             // Registers the open package under the file URI so that package URIs built from it can

@@ -59,7 +59,7 @@ namespace System.Windows.Xps.Packaging
         /// </summary>
         public FixedDocumentSequence GetFixedDocumentSequence()
         {
-            Package package = PackageStore.Packages[new Uri(path)];
+            Package package = PackageStore.Packages[new Uri(Path.GetFullPath(path))];
             PackageRelationship start = package.GetRelationshipsByType(FixedRepresentation).First();
             Uri partUri = PackUriHelper.ResolvePartUri(new Uri("/", UriKind.Relative), start.TargetUri);
             using (Stream stream = package.GetPart(partUri).GetStream(FileMode.Open, FileAccess.Read))

@@ -46,9 +46,9 @@ public class JobTests : IDisposable
         return uri;
     }
 
-    /* Returns the exit code, what the program printed and the bytes its pipe got (none when
-       listen is not set). */
-    private static (int ExitCode, string Output, byte[] Received) Run(string fileName, bool listen)
+    /* Runs in the file's folder. Returns the exit code, what the program printed and the bytes its
+       pipe got (none when listen is not set). */
+    private (int ExitCode, string Output, byte[] Received) Run(string fileName, bool listen)
     {
         using (Socket listener = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified))
         {
@@ -57,7 +57,7 @@ public class JobTests : IDisposable
                 listener.Bind(new UnixDomainSocketEndPoint("\0" + fileName));
                 listener.Listen();
             }
-            ProcessStartInfo start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+            ProcessStartInfo start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, WorkingDirectory = Path.GetDirectoryName(file) };
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "zjobvalidator.dll"));
             if (fileName != null)
                 start.ArgumentList.Add(fileName);
@@ -73,11 +73,13 @@ public class JobTests : IDisposable
         }
     }
 
-    [Fact]
-    public void ValidJobPasses()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void ValidJobPasses(bool relativeName)
     {
         WriteXps(FixedPageType, true);
-        var result = Run(file, true);
+        var result = Run(relativeName ? Path.GetFileName(file) : file, true);
         Assert.Equal(new byte[] { 0, 0, 0, 0 }, result.Received);
         Assert.False(File.Exists(file));
         Assert.Equal(0, result.ExitCode);
