@@ -133,8 +133,8 @@ public class zjobvalidator
 
         try
         {
-            System.IO.FileStream fileStrem = new System.IO.FileStream(f.Handle, System.IO.FileAccess.Read);
-            System.IO.Packaging.Package package = System.IO.Packaging.Package.Open(fileStrem,
+            System.IO.FileStream fileStream = new System.IO.FileStream(f.Handle, System.IO.FileAccess.Read);
+            System.IO.Packaging.Package package = System.IO.Packaging.Package.Open(fileStream,
                 System.IO.FileMode.Open, System.IO.FileAccess.Read);
 
             // Verify Parts Content Type
