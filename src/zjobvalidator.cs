@@ -87,7 +87,7 @@ public class zjobvalidator
         int retVal = 0;
         string fileName;
         string pipeName = "\\\\.\\pipe\\";
-        byte[] ret_val = new byte[4];
+        byte[] result = new byte[4];
         StringDictionary uriTypes = new StringDictionary();
 
         // Required Uri Content-Type List
@@ -122,7 +122,7 @@ public class zjobvalidator
             return retVal;
         }
 
-        ret_val[0]=ret_val[1]=ret_val[2]=ret_val[3]=(byte)0;
+        result[0]=result[1]=result[2]=result[3]=(byte)0;
         // The pipe takes the file's last path segment, so "C:\spool\job1.xps" gives
         // "\\.\pipe\job1.xps". With no backslash, LastIndexOf returns -1 and the whole name is
         // used.
@@ -176,11 +176,11 @@ public class zjobvalidator
             }
 
             // All four bytes 0 means pass; 255 in each means fail.
-            ret_val[0]=ret_val[1]=ret_val[2]=ret_val[3]=(byte)0;
+            result[0]=result[1]=result[2]=result[3]=(byte)0;
         }
         catch (System.Exception)
         {
-            ret_val[0]=ret_val[1]=ret_val[2]=ret_val[3]=(byte)255;
+            result[0]=result[1]=result[2]=result[3]=(byte)255;
         }
         // The file was opened with no sharing, so it is closed before the pipe is opened and the
         // file deleted.
@@ -189,7 +189,7 @@ public class zjobvalidator
         FileHandler p = new FileHandler();
         if(p.Open(pipeName)==true)
         {
-            p.Write(ret_val, 0 , 4);
+            p.Write(result, 0 , 4);
             p.Close();
         }
         // The delete runs whether or not the pipe could be opened.
