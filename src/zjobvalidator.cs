@@ -122,7 +122,7 @@ public class zjobvalidator
             return retVal;
         }
 
-        result[0]=result[1]=result[2]=result[3]=(byte)0;
+        result[0]=result[1]=result[2]=result[3]=0;
         // The pipe takes the file's last path segment, so "C:\spool\job1.xps" gives
         // "\\.\pipe\job1.xps". With no backslash, LastIndexOf returns -1 and the whole name is
         // used.
@@ -176,11 +176,11 @@ public class zjobvalidator
             }
 
             // All four bytes 0 means pass; 255 in each means fail.
-            result[0]=result[1]=result[2]=result[3]=(byte)0;
+            result[0]=result[1]=result[2]=result[3]=0;
         }
         catch (System.Exception)
         {
-            result[0]=result[1]=result[2]=result[3]=(byte)255;
+            result[0]=result[1]=result[2]=result[3]=255;
         }
         // The file was opened with no sharing, so it is closed before the pipe is opened and the
         // file deleted.
